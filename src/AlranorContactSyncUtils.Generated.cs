@@ -11,6 +11,8 @@ using PELDEBEX.ServerCluster.Property;
 
 namespace PELDEBEX.ServerCluster.Sync.Alranor
 {
+    using Entity = PELDEBEX.ServerCluster.Object.Entity;
+
     public static class AlranorContactSyncUtils
     {
         /// <summary>

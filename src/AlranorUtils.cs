@@ -17,6 +17,8 @@ using PELDEBEX.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Sync.Alranor
 {
+    using ContactOps = PELDEBEX.ServerCluster.Entity.ContactOps;
+
     /// <summary>
     /// Static helpers that apply category changes to a ContactLong and fan change messages out to
     /// the item-change topic.

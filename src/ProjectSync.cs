@@ -17,6 +17,8 @@ using PELDEBEX.ServerCluster.Sync;
 using SyncConfig = PELDEBEX.ServerCluster.Sync.SyncConfig;
 namespace PELDEBEX.ServerCluster.Sync.Alranor
 {
+    using Entity = PELDEBEX.ServerCluster.Object.Entity;
+    using ContactOps = PELDEBEX.ServerCluster.Client.ContactOps;
     public class ProjectSync : AlranorSync<AlranorProjectHeader, AlranorProjectHeaderLong, AlranorProjectItem, ProjectSyncItem>
     {
         private static readonly ILogger Logger;
@@ -52,8 +54,8 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             _userId = userId;
             using Access access = Access.NewAccess("LoadConfig");
             _projectTypes = _projectTypeService.LoadAll();
-            // Only properties of the Height type are passed on to the project mapping.
-            _projectProperties = EntityDao<ProjectProperty>.LoadAll(access, 120).Where((ProjectProperty p) => p.PropertyType == ProjectPropertyType.Height).ToList();
+            // Only properties of the State type are passed on to the project mapping.
+            _projectProperties = EntityDao<ProjectProperty>.LoadAll(access, 120).Where((ProjectProperty p) => p.PropertyType == ProjectPropertyType.State).ToList();
             IList<Category> list = CategoryOps.LoadAllFromParentId(access, Constants.RootCategoryId);
             foreach (Category item in list)
             {
@@ -380,7 +382,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             {
                 flag = EntityRelationOps.Contains(dao, EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member);
             }
-            if (!flag)
+            if (flag)
             {
                 _entityRelationService.Delete(EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member, _userId);
             }
@@ -443,9 +445,8 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                     {
                         continue;
                     }
-                    // Both category tests read the categories of the client contact (guid), not of
-                    // item3, so every removed contact in this loop sees the same result.
-                    List<Entity> list4 = EntityRelationOps.LoadAllEntities(dao, EntityType.Contact, guid, EntityRelationType.Member).Where((Entity e) => e.EntityType == EntityType.Category).ToList();
+                    // Both category tests read the categories of the leaving contact (item3).
+                    List<Entity> list4 = EntityRelationOps.LoadAllEntities(dao, EntityType.Contact, item3.Id, EntityRelationType.Member).Where((Entity e) => e.EntityType == EntityType.Category).ToList();
                     if (!list4.Exists((Entity e) => e.Id == _mainCategoryId))
                     {
                         list3.Add(item3);

@@ -61,7 +61,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor.Document
                 int end = fileName.IndexOf("]", index + 1, StringComparison.OrdinalIgnoreCase);
                 if (end > -1)
                 {
-                    result = fileName.Substring(index + 4, end - index - 4);
+                    result = fileName.Substring(index + 3, end - index - 3);
                 }
             }
 

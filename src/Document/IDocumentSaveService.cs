@@ -3,6 +3,8 @@ using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.ServerCluster.Sync.Alranor.Document
 {
+    using Entity = PELDEBEX.ServerCluster.Object.Entity;
+
     /// <summary>
     /// 文档保存服务
     /// </summary>

@@ -44,8 +44,8 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor.Document
         }
 
         /// <summary>
-        /// Returns the text from the first "]" through the next "]", both included, using an
-        /// ordinal match. It returns an empty string when fewer than two "]" occur.
+        /// Returns the text from the first "[" through the next "]", both included, using an
+        /// ordinal match. It returns an empty string when no "]" follows the first "[".
         /// </summary>
         internal string GetTicketId(string path)
         {
@@ -53,7 +53,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor.Document
             string fileName = System.IO.Path.GetFileName(path);
             if (fileName == null) return result;
 
-            int index = fileName.IndexOf("]", StringComparison.Ordinal);
+            int index = fileName.IndexOf("[", StringComparison.Ordinal);
             if (index > -1)
             {
                 int end = fileName.IndexOf("]", index + 1, StringComparison.Ordinal);
