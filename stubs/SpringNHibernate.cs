@@ -54,12 +54,23 @@ namespace Spring.Data.NHibernate.Generic.Support
 {
     public abstract class HibernateDaoSupport
     {
+        private ISession _session;
+
         public ISessionFactory SessionFactory { get; set; }
 
         /// <summary>
-        /// A new session from SessionFactory at each use, so every read sees the database as it is.
+        /// The DAO's session from SessionFactory, opened at first use. It is cleared at each use, so
+        /// every read sees the database as it is.
         /// </summary>
-        protected ISession Session => SessionFactory.OpenSession();
+        protected ISession Session
+        {
+            get
+            {
+                _session ??= SessionFactory.OpenSession();
+                _session.Clear();
+                return _session;
+            }
+        }
 
         protected HibernateTemplate HibernateTemplate => new HibernateTemplate(SessionFactory);
     }
