@@ -42,7 +42,7 @@ namespace PELDEBEX.ServerCluster.Database
             }
         }
 
-        public static T Copy<T>(T item) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(item, CopySettings), CopySettings);
+        internal static T Copy<T>(T item) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(item, CopySettings), CopySettings);
 
         public static void Reset()
         {
