@@ -666,7 +666,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             }
 
             // Input has already passed the character check, so only digits, parentheses, hyphens,
-            // spaces and lowercase x reach these patterns. The extension pattern is tried before
+            // dots, spaces and lowercase x reach these patterns. The extension pattern is tried before
             // the anchored plain pattern because that one ends in $ and would reject any trailing
             // extension. The extension patterns are not anchored at the end, so anything after the
             // extension digits is ignored. Example: "(250)415-5550x4" gives AreaCode 250,
@@ -713,9 +713,9 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         }
 
         /// <summary>
-        /// Only digits, '(', ')', '-', ' ' and lowercase 'x' count as phone characters. Any other
-        /// character, including '.', 'E' and '/', sends the raw string back unparsed.
+        /// Only digits, '(', ')', '-', '.', ' ' and lowercase 'x' count as phone characters. Any
+        /// other character, including 'E' and '/', sends the raw string back unparsed.
         /// </summary>
-        private static bool ContainsNonPhoneCharacter(string s) => s.Any(c => !(char.IsDigit(c) || (c == '(') || (c == ')') || (c == '-') || (c == ' ') || (c == 'x')));
+        private static bool ContainsNonPhoneCharacter(string s) => s.Any(c => !(char.IsDigit(c) || (c == '(') || (c == ')') || (c == '-') || (c == '.') || (c == ' ') || (c == 'x')));
     }
 }

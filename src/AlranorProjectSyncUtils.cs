@@ -26,8 +26,8 @@ public class AlranorProjectSyncUtils
     if (userId == Guid.Empty)
       throw new ArgumentOutOfRangeException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(190), l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(206));
     string fileNo = alranorProject.FileNo ?? "";
-    // FileNo is trimmed here before matching a type name, while the update path compares it
-    // untrimmed, so " NB " matches type "NB" only on creation. No match gives TypeId Guid.Empty.
+    // FileNo is trimmed before matching a type name, here and on update, so " NB " matches type
+    // "NB". No match gives TypeId Guid.Empty.
     Guid guid = ((IEnumerable<ProjectType>) projectTypes).Where<ProjectType>((Func<ProjectType, bool>) (e => StringUtils.EqualsInvariant(e.Name, fileNo.Trim()))).Select<ProjectType, Guid>((Func<ProjectType, Guid>) (e => e.Id)).FirstOrDefault<Guid>();
     // SingleOrDefault throws if two State properties share the same name; no match leaves Status
     // as Guid.Empty.
@@ -67,8 +67,8 @@ public class AlranorProjectSyncUtils
       throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1208));
     if (projectLong == null)
       throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1418));
-    // Unlike creation, a null FileNo is passed straight to the comparison and is not trimmed.
-    Guid guid = ((IEnumerable<ProjectType>) projectTypes).Where<ProjectType>((Func<ProjectType, bool>) (e => StringUtils.EqualsInvariant(e.Name, alranorProject.FileNo))).Select<ProjectType, Guid>((Func<ProjectType, Guid>) (e => e.Id)).FirstOrDefault<Guid>();
+    // As on creation, a null FileNo becomes "" and FileNo is trimmed before the comparison.
+    Guid guid = ((IEnumerable<ProjectType>) projectTypes).Where<ProjectType>((Func<ProjectType, bool>) (e => StringUtils.EqualsInvariant(e.Name, (alranorProject.FileNo ?? "").Trim()))).Select<ProjectType, Guid>((Func<ProjectType, Guid>) (e => e.Id)).FirstOrDefault<Guid>();
     // Same lookup as on creation: duplicates throw, a missing state yields Guid.Empty.
     Guid id = ((IEnumerable<ProjectProperty>) projectProperties).Where<ProjectProperty>((Func<ProjectProperty, bool>) (e => e.PropertyType == ProjectPropertyType.State && e.Name == alranorProject.Active)).Select<ProjectProperty, Guid>((Func<ProjectProperty, Guid>) (e => e.Id)).SingleOrDefault<Guid>();
     projectLong.Project.Name = alranorProject.Name;

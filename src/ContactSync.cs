@@ -696,12 +696,14 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                 // handles can be copied.
                 relationContact.IMAccount = new IMAccount { EntityId = relationContact.Contact.Id, EntityType = EntityType.Contact };
             }
-            // This reads contactLong.IMAccount without a null check, so the source contact is
-            // expected to have one.
-            relationContact.IMAccount.Facebook = contactLong.IMAccount.Facebook;
-            relationContact.IMAccount.LinkedIn = contactLong.IMAccount.LinkedIn;
-            relationContact.IMAccount.Skype = contactLong.IMAccount.Skype;
-            relationContact.IMAccount.Twitter = contactLong.IMAccount.Twitter;
+            // A source contact without an IM record leaves the linked contact's handles as they are.
+            if (contactLong.IMAccount != null)
+            {
+                relationContact.IMAccount.Facebook = contactLong.IMAccount.Facebook;
+                relationContact.IMAccount.LinkedIn = contactLong.IMAccount.LinkedIn;
+                relationContact.IMAccount.Skype = contactLong.IMAccount.Skype;
+                relationContact.IMAccount.Twitter = contactLong.IMAccount.Twitter;
+            }
             var phoneNumbers = new List<PhoneNumber>();
             foreach (var item in contactLong.PhoneNumbers)
             {

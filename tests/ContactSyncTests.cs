@@ -4,6 +4,7 @@ using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Database;
 using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.ServerCluster.Relation;
 using PELDEBEX.ServerCluster.Sync.Alranor;
 using Xunit;
 
@@ -119,6 +120,23 @@ namespace Tests
         }
 
         [Fact]
+        public void UpdateCopiesTheNamesToTheContactsLinkedThroughItsSystemId()
+        {
+            _dao.Replicate(new AlranorContact { Id = "A1", ClientName = "John Smith", ClientStatus = "Active", LastUpdate = TestHost.At(0) });
+            TestHost.SyncContacts(_dao);
+            var systemId = Guid.NewGuid();
+            MemoryStore.Rows<Guid>()[InfoFlo("A1").Contact.Id] = systemId;
+            var copy = new ContactLong { Contact = new PELDEBEX.ServerCluster.Entity.Contact { FirstName = "John", LastName = "Smith", OwnerId = Guid.NewGuid() } };
+            ContactOps.Insert(null, copy);
+            EntityRelationOps.Insert(null, EntityType.Contact, systemId, EntityType.Contact, copy.Contact.Id, EntityRelationType.Helped);
+
+            _dao.Replicate(new AlranorContact { Id = "A1", ClientName = "Johnny Smith", ClientStatus = "Active", LastUpdate = TestHost.At(1) });
+            TestHost.SyncContacts(_dao);
+
+            Assert.Equal("Johnny", ContactOps.Read(null, copy.Contact.Id).Contact.FirstName);
+        }
+
+        [Fact]
         public void ExcludedOrVanishedAlranorContactsAreLeftAlone()
         {
             MemoryStore.Table<AlranorSyncExclusion>(typeof(AlranorContactSyncAlranorExclusionOps)).Add(new AlranorSyncExclusion { UserId = TestHost.UserId, AlranorId = "A1" });
@@ -147,7 +165,7 @@ namespace Tests
         [Theory]
         [InlineData("250-415-5550x12", "250", "4155550", "12")]
         [InlineData("(250) 415 5550", null, "(250) 415 5550", null)]
-        [InlineData("250.415.5550", null, "250.415.5550", null)]
+        [InlineData("250.415.5550", "250", "4155550", null)]
         [InlineData("2504155550", "250", "4155550", null)]
         public void PhoneNumberIsParsedOnlyWhenItMatchesAPattern(string text, string areaCode, string localNumber, string extension)
         {

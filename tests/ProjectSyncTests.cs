@@ -116,6 +116,19 @@ namespace Tests
         }
 
         [Fact]
+        public void FileNoWithSurroundingSpacesKeepsItsTypeWhenUpdated()
+        {
+            Replicate("P1", "C1", " NB ", 0);
+            TestHost.SyncContacts(_contacts);
+            SyncProjects();
+
+            Replicate("P1", "C1", " NB ", 5);
+            SyncProjects();
+
+            Assert.Equal(NewBuildingType, InfoFloProject("P1").Project.TypeId);
+        }
+
+        [Fact]
         public void ArchivedAlranorProjectIsMarkedComplete()
         {
             TestHost.SyncContacts(_contacts);

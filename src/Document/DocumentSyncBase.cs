@@ -73,7 +73,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor.Document
                         }
                         catch (Exception e)
                         {
-                            Log.LogError(exception, "Move file to error folder:" + file + " failed.", e);
+                            Log.LogError(e, "Move file to error folder:" + file + " failed.");
                         }
                     }
                 }
