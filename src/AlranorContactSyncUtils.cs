@@ -691,7 +691,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                 return phoneNumber;
             }
 
-            phoneOnly = Regex.Match(fullPhoneNumber, @"^\(?(\d{3})\)?[.-]?(\d{3})[.-]?(\d{4})$"); ;
+            phoneOnly = Regex.Match(fullPhoneNumber, @"^\(?(\d{3})\)?[.-]?(\d{3})[.-]?(\d{4})$");
             if (phoneOnly.Success)
             {
                 // The string is something like 250-415-5550 or (250)415-5550 or 250.415.5550 OR 2504155550

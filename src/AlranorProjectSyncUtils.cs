@@ -22,16 +22,16 @@ public class AlranorProjectSyncUtils
     IList<ProjectProperty> projectProperties)
   {
     if (alranorProject == null)
-      throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1208));
+      throw new ArgumentNullException(HiddenStrings.Get(1208));
     if (userId == Guid.Empty)
-      throw new ArgumentOutOfRangeException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(190), l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(206));
+      throw new ArgumentOutOfRangeException(HiddenStrings.Get(190), HiddenStrings.Get(206));
     string fileNo = alranorProject.FileNo ?? "";
     // FileNo is trimmed before matching a type name, here and on update, so " NB " matches type
     // "NB". No match gives TypeId Guid.Empty.
-    Guid guid = ((IEnumerable<ProjectType>) projectTypes).Where<ProjectType>((Func<ProjectType, bool>) (e => StringUtils.EqualsInvariant(e.Name, fileNo.Trim()))).Select<ProjectType, Guid>((Func<ProjectType, Guid>) (e => e.Id)).FirstOrDefault<Guid>();
+    Guid typeId = projectTypes.Where(e => StringUtils.EqualsInvariant(e.Name, fileNo.Trim())).Select(e => e.Id).FirstOrDefault();
     // SingleOrDefault throws if two State properties share the same name; no match leaves Status
     // as Guid.Empty.
-    Guid id = ((IEnumerable<ProjectProperty>) projectProperties).Where<ProjectProperty>((Func<ProjectProperty, bool>) (e => e.PropertyType == ProjectPropertyType.State && e.Name == alranorProject.Active)).Select<ProjectProperty, Guid>((Func<ProjectProperty, Guid>) (e => e.Id)).SingleOrDefault<Guid>();
+    Guid statusId = projectProperties.Where(e => e.PropertyType == ProjectPropertyType.State && e.Name == alranorProject.Active).Select(e => e.Id).SingleOrDefault();
     ProjectLong projectLong = new ProjectLong()
     {
       Project = new PELDEBEX.ServerCluster.Entity.Project()
@@ -43,13 +43,13 @@ public class AlranorProjectSyncUtils
         AllowEditStatus = false,
         AllowEditPercentComplete = false,
         AllowItemPanels = (ItemPanel) byte.MaxValue,
-        TypeId = guid,
-        Status = id
+        TypeId = typeId,
+        Status = statusId
       },
       Extension = new ProjectExtension(),
       OwnerEntity = new PELDEBEX.ServerCluster.Object.Entity(EntityType.User, userId)
     };
-    AlranorProjectSyncUtils.SetExtensionValues(projectLong, alranorProject);
+    SetExtensionValues(projectLong, alranorProject);
     return projectLong;
   }
 
@@ -64,22 +64,22 @@ public class AlranorProjectSyncUtils
     IList<ProjectProperty> projectProperties)
   {
     if (alranorProject == null)
-      throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1208));
+      throw new ArgumentNullException(HiddenStrings.Get(1208));
     if (projectLong == null)
-      throw new ArgumentNullException(l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1418));
+      throw new ArgumentNullException(HiddenStrings.Get(1418));
     // As on creation, a null FileNo becomes "" and FileNo is trimmed before the comparison.
-    Guid guid = ((IEnumerable<ProjectType>) projectTypes).Where<ProjectType>((Func<ProjectType, bool>) (e => StringUtils.EqualsInvariant(e.Name, (alranorProject.FileNo ?? "").Trim()))).Select<ProjectType, Guid>((Func<ProjectType, Guid>) (e => e.Id)).FirstOrDefault<Guid>();
+    Guid typeId = projectTypes.Where(e => StringUtils.EqualsInvariant(e.Name, (alranorProject.FileNo ?? "").Trim())).Select(e => e.Id).FirstOrDefault();
     // Same lookup as on creation: duplicates throw, a missing state yields Guid.Empty.
-    Guid id = ((IEnumerable<ProjectProperty>) projectProperties).Where<ProjectProperty>((Func<ProjectProperty, bool>) (e => e.PropertyType == ProjectPropertyType.State && e.Name == alranorProject.Active)).Select<ProjectProperty, Guid>((Func<ProjectProperty, Guid>) (e => e.Id)).SingleOrDefault<Guid>();
+    Guid statusId = projectProperties.Where(e => e.PropertyType == ProjectPropertyType.State && e.Name == alranorProject.Active).Select(e => e.Id).SingleOrDefault();
     projectLong.Project.Name = alranorProject.Name;
     projectLong.Project.TicketId = alranorProject.TicketId;
-    projectLong.Project.TypeId = guid;
-    projectLong.Project.Status = id;
+    projectLong.Project.TypeId = typeId;
+    projectLong.Project.Status = statusId;
     // Treats a project within 0.01 of 100 percent as completed and resets it to 0 so a re-synced
     // project reopens; the tolerance absorbs float rounding, e.g. 99.995 counts as complete.
     if (Math.Abs(projectLong.Project.PercentComplete - 100f) < 0.01)
       projectLong.Project.PercentComplete = 0.0f;
-    AlranorProjectSyncUtils.SetExtensionValues(projectLong, alranorProject);
+    SetExtensionValues(projectLong, alranorProject);
     return projectLong;
   }
 
@@ -89,20 +89,20 @@ public class AlranorProjectSyncUtils
   /// </summary>
   private static void SetExtensionValues(ProjectLong projectLong, AlranorProject alranorProject)
   {
-    IDictionary<string, object> extensions = (IDictionary<string, object>) ((ObjectExtension) projectLong.Extension).Extensions;
+    IDictionary<string, object> extensions = projectLong.Extension.Extensions;
     // Borough is stored as a one-element list, unlike the scalar values below; readers must expect
     // a list.
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1238)] = (object) new List<string>() { alranorProject.Boro };
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1250)] = (object) alranorProject.Block;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1264)] = (object) alranorProject.Lot;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1274)] = (object) alranorProject.HighLot;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1292)] = (object) alranorProject.Applicant;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1314)] = (object) alranorProject.StreetNumber;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1342)] = (object) alranorProject.Street;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1358)] = (object) alranorProject.ZipCode;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1368)] = (object) alranorProject.TaxClass;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(1388)] = (object) alranorProject.BldgClass;
-    extensions[l2vD8Fitdl8qSVEp19.mEqmoE9UxRmX9ogcto.qZdWvqGMnV(318)] = (object) alranorProject.ClientId;
+    extensions[HiddenStrings.Get(1238)] = new List<string>() { alranorProject.Boro };
+    extensions[HiddenStrings.Get(1250)] = alranorProject.Block;
+    extensions[HiddenStrings.Get(1264)] = alranorProject.Lot;
+    extensions[HiddenStrings.Get(1274)] = alranorProject.HighLot;
+    extensions[HiddenStrings.Get(1292)] = alranorProject.Applicant;
+    extensions[HiddenStrings.Get(1314)] = alranorProject.StreetNumber;
+    extensions[HiddenStrings.Get(1342)] = alranorProject.Street;
+    extensions[HiddenStrings.Get(1358)] = alranorProject.ZipCode;
+    extensions[HiddenStrings.Get(1368)] = alranorProject.TaxClass;
+    extensions[HiddenStrings.Get(1388)] = alranorProject.BldgClass;
+    extensions[HiddenStrings.Get(318)] = alranorProject.ClientId;
   }
 }
 }
