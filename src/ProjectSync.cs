@@ -55,15 +55,15 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             using Access access = Access.NewAccess("LoadConfig");
             _projectTypes = _projectTypeService.LoadAll();
             // Only properties of the State type are passed on to the project mapping.
-            _projectProperties = EntityDao<ProjectProperty>.LoadAll(access, 120).Where((ProjectProperty p) => p.PropertyType == ProjectPropertyType.State).ToList();
-            IList<Category> list = CategoryOps.LoadAllFromParentId(access, Constants.RootCategoryId);
-            foreach (Category item in list)
+            _projectProperties = EntityDao<ProjectProperty>.LoadAll(access, 120).Where(p => p.PropertyType == ProjectPropertyType.State).ToList();
+            IList<Category> categories = CategoryOps.LoadAllFromParentId(access, Constants.RootCategoryId);
+            foreach (Category category in categories)
             {
                 // Only root-level categories owned by this user with a non-blank name are mapped;
                 // with duplicate names the later one wins.
-                if (item.OwnerId == _userId && !string.IsNullOrWhiteSpace(item.Name))
+                if (category.OwnerId == _userId && !string.IsNullOrWhiteSpace(category.Name))
                 {
-                    _categoryIdsByName[item.Name] = item.Id;
+                    _categoryIdsByName[category.Name] = category.Id;
                 }
             }
         }
@@ -74,8 +74,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             {
                 return "";
             }
-            string text = header.Id;
-            return $"{GetIdLog(header.AlranorId)}, {text}, {header.LastModified}" + $" last sync {header.LastSync},  {(header.IsDeleted ? "deleted" : "not deleted")}";
+            return $"{GetIdLog(header.AlranorId)}, {header.Id}, {header.LastModified}" + $" last sync {header.LastSync},  {(header.IsDeleted ? "deleted" : "not deleted")}";
         }
         protected override string GetSrcName()
         {
@@ -95,21 +94,21 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         }
         protected override void GetAlranorAndInfoFloHeaders(out IList<AlranorProjectHeader> alranorItemHeaders, out IList<AlranorProjectHeaderLong> projectHeaders)
         {
-            Dictionary<string, AlranorProjectHeaderLong> dictionary;
+            Dictionary<string, AlranorProjectHeaderLong> headersByAlranorId;
             try
             {
-                using (Access dao = Access.NewAccess("GetAlranorAndInfoFloHeaders"))
+                using (Access access = Access.NewAccess("GetAlranorAndInfoFloHeaders"))
                 {
-                    projectHeaders = AlranorProjectHeaderOps.LoadAll(dao, _userId);
+                    projectHeaders = AlranorProjectHeaderOps.LoadAll(access, _userId);
                 }
-                dictionary = new Dictionary<string, AlranorProjectHeaderLong>();
+                headersByAlranorId = new Dictionary<string, AlranorProjectHeaderLong>();
                 foreach (AlranorProjectHeaderLong projectHeader in projectHeaders)
                 {
                     // Headers with no listing-side id are skipped, and for duplicate AlranorIds the
                     // first header is kept.
-                    if (!string.IsNullOrEmpty(projectHeader.AlranorId) && !dictionary.ContainsKey(projectHeader.AlranorId))
+                    if (!string.IsNullOrEmpty(projectHeader.AlranorId) && !headersByAlranorId.ContainsKey(projectHeader.AlranorId))
                     {
-                        dictionary.Add(projectHeader.AlranorId, projectHeader);
+                        headersByAlranorId.Add(projectHeader.AlranorId, projectHeader);
                     }
                 }
             }
@@ -121,26 +120,26 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             alranorItemHeaders = new List<AlranorProjectHeader>();
             try
             {
-                IList<AlranorProjectShort> list = _alranorProjectDao.LoadAll();
-                foreach (AlranorProjectShort item in list)
+                IList<AlranorProjectShort> projectShorts = _alranorProjectDao.LoadAll();
+                foreach (AlranorProjectShort projectShort in projectShorts)
                 {
                     AlranorProjectHeader alranorProjectHeader = new AlranorProjectHeader
                     {
-                        Id = item.Id,
-                        LastModified = (item.LastUpdate ?? SqlDateTime.MinValue.Value)
+                        Id = projectShort.Id,
+                        LastModified = (projectShort.LastUpdate ?? SqlDateTime.MinValue.Value)
                     };
                     // LastSync is taken from the stored LastSyncExternal; a project never synced
                     // keeps the default value.
-                    if (dictionary.TryGetValue(alranorProjectHeader.Id, out var value))
+                    if (headersByAlranorId.TryGetValue(alranorProjectHeader.Id, out var header))
                     {
-                        alranorProjectHeader.LastSync = value.LastSyncExternal;
+                        alranorProjectHeader.LastSync = header.LastSyncExternal;
                     }
                     alranorItemHeaders.Add(alranorProjectHeader);
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Logger.LogError(exception2, "Error reading Alranor project headers");
+                Logger.LogError(exception, "Error reading Alranor project headers");
                 throw;
             }
         }
@@ -149,8 +148,8 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             exclusionDestList = new List<ObjectSyncExclusion>();
             try
             {
-                using Access dao = Access.NewAccess("GetAlranorAndInfoFloExclusionLists");
-                exclusionDestList = AlranorProjectSyncExclusionOps.LoadAll(dao, _userId);
+                using Access access = Access.NewAccess("GetAlranorAndInfoFloExclusionLists");
+                exclusionDestList = AlranorProjectSyncExclusionOps.LoadAll(access, _userId);
             }
             catch (Exception exception)
             {
@@ -160,12 +159,12 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             exclusionSrcList = new List<AlranorSyncExclusion>();
             try
             {
-                using Access dao2 = Access.NewAccess("GetAlranorAndInfoFloExclusionLists");
-                exclusionSrcList = AlranorProjectSyncAlranorExclusionOps.LoadAll(dao2, _userId);
+                using Access access = Access.NewAccess("GetAlranorAndInfoFloExclusionLists");
+                exclusionSrcList = AlranorProjectSyncAlranorExclusionOps.LoadAll(access, _userId);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Logger.LogError(exception2, "Error reading project sync alranor exclusions");
+                Logger.LogError(exception, "Error reading project sync alranor exclusions");
                 throw;
             }
         }
@@ -215,7 +214,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         private AlranorProjectHeaderLong InsertOrUpdateAlranorProjectHeader(Guid infoFloId, string alranorId, DateTime lastSync, DateTime lastSyncExternal)
         {
             Logger.LogDebug("InsertOrUpdateAlranorProjectHeader(infoFloId = {0}, alranorId = {1}, lastSync = {2}, lastSyncExternal = {3})", GetIdLog(infoFloId), GetIdLog(alranorId), lastSync, lastSyncExternal);
-            using Access dao = Access.NewAccess("InsertOrUpdateAlranorProjectHeader");
+            using Access access = Access.NewAccess("InsertOrUpdateAlranorProjectHeader");
             AlranorProjectHeaderLong entity = new AlranorProjectHeaderLong
             {
                 Id = infoFloId,
@@ -223,7 +222,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             };
             // The row is found by project id and user, so each CRM project has at most one pairing
             // per user and repeated calls overwrite it.
-            AlranorProjectHeaderLong alranorProjectHeaderLong = AlranorProjectHeaderOps.Load(dao, entity);
+            AlranorProjectHeaderLong alranorProjectHeaderLong = AlranorProjectHeaderOps.Load(access, entity);
             if (alranorProjectHeaderLong != null)
             {
                 alranorProjectHeaderLong.AlranorId = alranorId;
@@ -243,7 +242,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             }
             try
             {
-                AlranorProjectHeaderOps.SaveOrUpdate(dao, alranorProjectHeaderLong);
+                AlranorProjectHeaderOps.SaveOrUpdate(access, alranorProjectHeaderLong);
             }
             catch (Exception exception)
             {
@@ -269,59 +268,57 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             try
             {
                 ProjectSyncItem projectSyncItem = new ProjectSyncItem();
-                AlranorProject item = entitySrc.Item;
-                ProjectLong projectLong = AlranorProjectSyncUtils.AlranorProjectToProject(item, _userId, _projectTypes, _projectProperties);
+                AlranorProject alranorProject = entitySrc.Item;
+                ProjectLong projectLong = AlranorProjectSyncUtils.AlranorProjectToProject(alranorProject, _userId, _projectTypes, _projectProperties);
                 // Projects are filed under the user's category whose name equals the trimmed
                 // FileNo; null FileNo becomes "" which never matches, since blank names are not
                 // loaded.
-                string key = (item.FileNo ?? "").Trim();
-                // On a miss TryGetValue leaves value as Guid.Empty, which the Ensure helpers treat
-                // as "no category".
-                _categoryIdsByName.TryGetValue(key, out var value);
-                using Access dao = Access.NewAccess("AddAlranorEntityToInfoFlo");
+                string key = (alranorProject.FileNo ?? "").Trim();
+                // On a miss TryGetValue leaves categoryId as Guid.Empty, which the Ensure helpers
+                // treat as "no category".
+                _categoryIdsByName.TryGetValue(key, out var categoryId);
+                using Access access = Access.NewAccess("AddAlranorEntityToInfoFlo");
                 ContextHeader.AddHeader("ImportAccountSystemId", _userId);
-                string clientId = item.ClientId;
-                Guid guid = AlranorContactHeaderOps.LoadContactId(dao, _userId, clientId);
+                Guid contactId = AlranorContactHeaderOps.LoadContactId(access, _userId, alranorProject.ClientId);
                 // Guid.Empty means the client has no mapped contact; throwing aborts this item and
                 // the base sync is expected to retry it on a later run.
-                if (guid == Guid.Empty)
+                if (contactId == Guid.Empty)
                 {
                     throw new ApplicationException("Error in AddAlranorEntityToInfoFlo remap map_client_contact");
                 }
-                ContactLong contactLong = ContactOps.Read(dao, guid);
+                ContactLong contactLong = ContactOps.Read(access, contactId);
                 if (contactLong?.Contact == null)
                 {
-                    Logger.LogDebug(string.Format("AddAlranorEntityToInfoFlo skipped contactId {0}", guid));
+                    Logger.LogDebug(string.Format("AddAlranorEntityToInfoFlo skipped contactId {0}", contactId));
                     throw new ApplicationException("Error in AddAlranorEntityToInfoFlo remap map_client_contact");
                 }
                 // A client contact still in the main category is moved to the secondary one, and
                 // the change is broadcast as an update plus a remove and an add of the category
                 // relation, in that order.
-                if (contactLong.BusinessEntities.SingleOrDefault((Entity be) => be.EntityType == EntityType.Category && be.Id == _mainCategoryId) != null)
+                if (contactLong.BusinessEntities.SingleOrDefault(be => be.EntityType == EntityType.Category && be.Id == _mainCategoryId) != null)
                 {
-                    contactLong = AlranorUtils.UnsetCategory(dao, _mainCategoryId, contactLong);
-                    contactLong = AlranorUtils.SetCategory(dao, _secondaryCategoryId, contactLong);
-                    AlranorUtils.SendUpdateContactMessage(dao, contactLong, _userId);
+                    contactLong = AlranorUtils.UnsetCategory(access, _mainCategoryId, contactLong);
+                    contactLong = AlranorUtils.SetCategory(access, _secondaryCategoryId, contactLong);
+                    AlranorUtils.SendUpdateContactMessage(access, contactLong, _userId);
                     AlranorUtils.SendRemoveCategoryRelationMessage(new EntityRelation(EntityType.Category, _mainCategoryId, EntityType.Contact, contactLong.Contact.Id, EntityRelationType.Member), contactLong.SharedToUsers, contactLong.Contact.OwnerId);
                     AlranorUtils.SendNewCategoryRelationMessage(new EntityRelation(EntityType.Category, _secondaryCategoryId, EntityType.Contact, contactLong.Contact.Id, EntityRelationType.Member), contactLong.SharedToUsers, contactLong.Contact.OwnerId);
                 }
-                projectLong.MemberEntities.Add(new Entity(EntityType.Contact, guid));
-                EnsureCategoryRelation(value, guid);
-                foreach (Guid item2 in EntityRelationOps.LoadAllIds(dao, EntityType.Contact, guid, EntityType.Company, EntityRelationType.Member))
+                projectLong.MemberEntities.Add(new Entity(EntityType.Contact, contactId));
+                EnsureCategoryRelation(categoryId, contactId);
+                foreach (Guid companyId in EntityRelationOps.LoadAllIds(access, EntityType.Contact, contactId, EntityType.Company, EntityRelationType.Member))
                 {
-                    projectLong.MemberEntities.Add(new Entity(EntityType.Company, item2));
-                    EnsureCompanyCategoryRelation(value, item2);
+                    projectLong.MemberEntities.Add(new Entity(EntityType.Company, companyId));
+                    EnsureCompanyCategoryRelation(categoryId, companyId);
                 }
                 // The project must be saved before its category relation can be made, because the
                 // relation needs the saved project's Id.
-                ProjectLong projectLong2 = _projectService.Save(projectLong, true, false);
-                projectSyncItem.ProjectLong = projectLong2;
-                if (projectLong2?.Project != null && projectLong2.Project.Id != Guid.Empty)
+                ProjectLong savedProjectLong = _projectService.Save(projectLong, true, false);
+                projectSyncItem.ProjectLong = savedProjectLong;
+                if (savedProjectLong?.Project != null && savedProjectLong.Project.Id != Guid.Empty)
                 {
-                    Guid id = projectLong2.Project.Id;
-                    EnsureProjectCategoryRelation(value, id);
+                    EnsureProjectCategoryRelation(categoryId, savedProjectLong.Project.Id);
                 }
-                if (projectSyncItem.ProjectLong?.Project != null && !(projectSyncItem.ProjectLong.Project.Id == Guid.Empty))
+                if (projectSyncItem.ProjectLong?.Project != null && projectSyncItem.ProjectLong.Project.Id != Guid.Empty)
                 {
                     return projectSyncItem;
                 }
@@ -357,12 +354,12 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             {
                 return;
             }
-            bool flag;
-            using (Access dao = Access.NewAccess("EnsureRelationAdded"))
+            bool exists;
+            using (Access access = Access.NewAccess("EnsureRelationAdded"))
             {
-                flag = EntityRelationOps.Contains(dao, EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member);
+                exists = EntityRelationOps.Contains(access, EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member);
             }
-            if (!flag)
+            if (!exists)
             {
                 _entityRelationService.Insert(new EntityRelation(EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member), _userId);
             }
@@ -377,12 +374,12 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             {
                 return;
             }
-            bool flag;
-            using (Access dao = Access.NewAccess("EnsureSystemRelationAdded"))
+            bool exists;
+            using (Access access = Access.NewAccess("EnsureSystemRelationAdded"))
             {
-                flag = EntityRelationOps.Contains(dao, EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member);
+                exists = EntityRelationOps.Contains(access, EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member);
             }
-            if (flag)
+            if (exists)
             {
                 _entityRelationService.Delete(EntityType.Category, categoryId, entityTypeDest, relationId, EntityRelationType.Member, _userId);
             }
@@ -391,100 +388,99 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         {
             try
             {
-                using Access dao = Access.NewAccess("UpdateAlranorEntityToInfoFlo");
+                using Access access = Access.NewAccess("UpdateAlranorEntityToInfoFlo");
                 ContextHeader.AddHeader("ImportAccountSystemId", _userId);
-                ProjectLong projectLong = ProjectOps.Read(dao, destHeader.Id);
-                AlranorProject item = entitySrc.Item;
-                ProjectLong pl = AlranorProjectSyncUtils.UpdateInfoFloProject(item, projectLong, _projectTypes, _projectProperties);
-                string key = (item.FileNo ?? "").Trim();
-                _categoryIdsByName.TryGetValue(key, out var value);
-                IList<Entity> list = new List<Entity>();
-                string clientId = item.ClientId;
-                Guid guid = AlranorContactHeaderOps.LoadContactId(dao, _userId, clientId);
-                if (guid == Guid.Empty)
+                ProjectLong projectLong = ProjectOps.Read(access, destHeader.Id);
+                AlranorProject alranorProject = entitySrc.Item;
+                ProjectLong updatedProjectLong = AlranorProjectSyncUtils.UpdateInfoFloProject(alranorProject, projectLong, _projectTypes, _projectProperties);
+                string key = (alranorProject.FileNo ?? "").Trim();
+                _categoryIdsByName.TryGetValue(key, out var categoryId);
+                IList<Entity> clientEntities = new List<Entity>();
+                Guid contactId = AlranorContactHeaderOps.LoadContactId(access, _userId, alranorProject.ClientId);
+                if (contactId == Guid.Empty)
                 {
                     throw new ApplicationException("Error in UpdateAlranorEntityToInfoFlo remap map_client_contact");
                 }
-                ContactLong contactLong = ContactOps.Read(dao, guid);
+                ContactLong contactLong = ContactOps.Read(access, contactId);
                 if (contactLong?.Contact == null)
                 {
-                    Logger.LogDebug(string.Format("UpdateAlranorEntityToInfoFlo skipped contactId {0}", guid));
+                    Logger.LogDebug(string.Format("UpdateAlranorEntityToInfoFlo skipped contactId {0}", contactId));
                     throw new ApplicationException("Error in UpdateAlranorEntityToInfoFlo remap map_client_contact");
                 }
-                if (contactLong.BusinessEntities.SingleOrDefault((Entity be) => be.EntityType == EntityType.Category && be.Id == _mainCategoryId) != null)
+                if (contactLong.BusinessEntities.SingleOrDefault(be => be.EntityType == EntityType.Category && be.Id == _mainCategoryId) != null)
                 {
-                    contactLong = AlranorUtils.UnsetCategory(dao, _mainCategoryId, contactLong);
-                    contactLong = AlranorUtils.SetCategory(dao, _secondaryCategoryId, contactLong);
-                    AlranorUtils.SendUpdateContactMessage(dao, contactLong, _userId);
+                    contactLong = AlranorUtils.UnsetCategory(access, _mainCategoryId, contactLong);
+                    contactLong = AlranorUtils.SetCategory(access, _secondaryCategoryId, contactLong);
+                    AlranorUtils.SendUpdateContactMessage(access, contactLong, _userId);
                     AlranorUtils.SendRemoveCategoryRelationMessage(new EntityRelation(EntityType.Category, _mainCategoryId, EntityType.Contact, contactLong.Contact.Id, EntityRelationType.Member), contactLong.SharedToUsers, contactLong.Contact.OwnerId);
                     AlranorUtils.SendNewCategoryRelationMessage(new EntityRelation(EntityType.Category, _secondaryCategoryId, EntityType.Contact, contactLong.Contact.Id, EntityRelationType.Member), contactLong.SharedToUsers, contactLong.Contact.OwnerId);
                 }
-                list.Add(new Entity(EntityType.Contact, guid));
-                EnsureCategoryRelation(value, guid);
-                foreach (Guid item2 in EntityRelationOps.LoadAllIds(dao, EntityType.Contact, guid, EntityType.Company, EntityRelationType.Member))
+                clientEntities.Add(new Entity(EntityType.Contact, contactId));
+                EnsureCategoryRelation(categoryId, contactId);
+                foreach (Guid companyId in EntityRelationOps.LoadAllIds(access, EntityType.Contact, contactId, EntityType.Company, EntityRelationType.Member))
                 {
-                    list.Add(new Entity(EntityType.Company, item2));
-                    EnsureCompanyCategoryRelation(value, item2);
+                    clientEntities.Add(new Entity(EntityType.Company, companyId));
+                    EnsureCompanyCategoryRelation(categoryId, companyId);
                 }
-                _projectService.Update(pl);
-                Guid guid2 = pl.Project.Id;
-                IList<Entity> list2 = EntityRelationOps.LoadAllEntities(dao, EntityType.Project, guid2, EntityRelationType.Contact);
+                _projectService.Update(updatedProjectLong);
+                Guid projectId = updatedProjectLong.Project.Id;
+                IList<Entity> projectEntities = EntityRelationOps.LoadAllEntities(access, EntityType.Project, projectId, EntityRelationType.Contact);
                 // Participants to add are the current client and its companies minus those already
                 // related to the project; Except compares Entity values by whatever equality
                 // Entity defines.
-                List<ProjectParticipant> participants = list.Except(list2).Select((Entity e) => new ProjectParticipant(guid2, e, _userId)).ToList();
-                _projectService.InsertParticipants(pl.Project, participants);
+                List<ProjectParticipant> participants = clientEntities.Except(projectEntities).Select(e => new ProjectParticipant(projectId, e, _userId)).ToList();
+                _projectService.InsertParticipants(updatedProjectLong.Project, participants);
                 // Entities related to the project but no longer derived from the client; only
                 // contacts among them are considered for removal below, so stale companies stay as
                 // participants.
-                IEnumerable<Entity> source = list2.Except(list);
-                List<Entity> list3 = new List<Entity>();
-                foreach (Entity item3 in source)
+                IEnumerable<Entity> formerEntities = projectEntities.Except(clientEntities);
+                List<Entity> leavingContacts = new List<Entity>();
+                foreach (Entity formerEntity in formerEntities)
                 {
-                    if (item3.EntityType != EntityType.Contact)
+                    if (formerEntity.EntityType != EntityType.Contact)
                     {
                         continue;
                     }
-                    // Both category tests read the categories of the leaving contact (item3).
-                    List<Entity> list4 = EntityRelationOps.LoadAllEntities(dao, EntityType.Contact, item3.Id, EntityRelationType.Member).Where((Entity e) => e.EntityType == EntityType.Category).ToList();
-                    if (!list4.Exists((Entity e) => e.Id == _mainCategoryId))
+                    // Both category tests read the categories of the leaving contact (formerEntity).
+                    List<Entity> categories = EntityRelationOps.LoadAllEntities(access, EntityType.Contact, formerEntity.Id, EntityRelationType.Member).Where(e => e.EntityType == EntityType.Category).ToList();
+                    if (!categories.Exists(e => e.Id == _mainCategoryId))
                     {
-                        list3.Add(item3);
+                        leavingContacts.Add(formerEntity);
                     }
                     // A contact in the secondary category whose listing-side contact has no
                     // remaining project is moved back to the main category, reversing the move
                     // made when it became a client.
-                    if (list4.Exists((Entity e) => e.Id == _secondaryCategoryId))
+                    if (categories.Exists(e => e.Id == _secondaryCategoryId))
                     {
-                        string clientContactId = AlranorContactHeaderOps.LoadAlranorContactId(dao, _userId, item3.Id);
+                        string clientContactId = AlranorContactHeaderOps.LoadAlranorContactId(access, _userId, formerEntity.Id);
                         if (!_alranorProjectDao.HasPropertyByAlranorContactId(clientContactId))
                         {
-                            ContactLong contactLong2 = ContactOps.Read(dao, item3.Id);
-                            contactLong2 = AlranorUtils.UnsetCategory(dao, _secondaryCategoryId, contactLong2);
-                            contactLong2 = AlranorUtils.SetCategory(dao, _mainCategoryId, contactLong2);
-                            AlranorUtils.SendUpdateContactMessage(dao, contactLong2, _userId);
-                            AlranorUtils.SendRemoveCategoryRelationMessage(new EntityRelation(EntityType.Category, _secondaryCategoryId, EntityType.Contact, contactLong2.Contact.Id, EntityRelationType.Member), contactLong2.SharedToUsers, contactLong2.Contact.OwnerId);
-                            AlranorUtils.SendNewCategoryRelationMessage(new EntityRelation(EntityType.Category, _mainCategoryId, EntityType.Contact, contactLong2.Contact.Id, EntityRelationType.Member), contactLong2.SharedToUsers, contactLong2.Contact.OwnerId);
+                            ContactLong leavingContactLong = ContactOps.Read(access, formerEntity.Id);
+                            leavingContactLong = AlranorUtils.UnsetCategory(access, _secondaryCategoryId, leavingContactLong);
+                            leavingContactLong = AlranorUtils.SetCategory(access, _mainCategoryId, leavingContactLong);
+                            AlranorUtils.SendUpdateContactMessage(access, leavingContactLong, _userId);
+                            AlranorUtils.SendRemoveCategoryRelationMessage(new EntityRelation(EntityType.Category, _secondaryCategoryId, EntityType.Contact, leavingContactLong.Contact.Id, EntityRelationType.Member), leavingContactLong.SharedToUsers, leavingContactLong.Contact.OwnerId);
+                            AlranorUtils.SendNewCategoryRelationMessage(new EntityRelation(EntityType.Category, _mainCategoryId, EntityType.Contact, leavingContactLong.Contact.Id, EntityRelationType.Member), leavingContactLong.SharedToUsers, leavingContactLong.Contact.OwnerId);
                         }
                     }
                 }
-                List<ProjectParticipant> participants2 = list3.Select((Entity p) => new ProjectParticipant(guid2, p, _userId)).ToList();
-                _projectService.RemoveParticipants(pl.Project, participants2);
-                IList<Guid> list5 = EntityRelationOps.LoadAllIds(dao, EntityType.Project, guid2, EntityType.Category, EntityRelationType.Member);
+                List<ProjectParticipant> leavingParticipants = leavingContacts.Select(p => new ProjectParticipant(projectId, p, _userId)).ToList();
+                _projectService.RemoveParticipants(updatedProjectLong.Project, leavingParticipants);
+                IList<Guid> projectCategoryIds = EntityRelationOps.LoadAllIds(access, EntityType.Project, projectId, EntityType.Category, EntityRelationType.Member);
                 // Every category relation of the project other than the one matching FileNo is
-                // passed to the removal helper; with no match, value is Guid.Empty and all
+                // passed to the removal helper; with no match, categoryId is Guid.Empty and all
                 // existing categories are passed.
-                foreach (Guid item4 in list5.Where((Guid id) => id != value))
+                foreach (Guid otherCategoryId in projectCategoryIds.Where(id => id != categoryId))
                 {
-                    RemoveProjectCategoryRelation(item4, guid2);
+                    RemoveProjectCategoryRelation(otherCategoryId, projectId);
                 }
-                // When FileNo matches no category, value is Guid.Empty and
+                // When FileNo matches no category, categoryId is Guid.Empty and
                 // EnsureProjectCategoryRelation returns without inserting anything.
-                if (!list5.Contains(value))
+                if (!projectCategoryIds.Contains(categoryId))
                 {
-                    EnsureProjectCategoryRelation(value, guid2);
+                    EnsureProjectCategoryRelation(categoryId, projectId);
                 }
-                return pl.Project.ModifiedOn;
+                return updatedProjectLong.Project.ModifiedOn;
             }
             catch (Exception exception)
             {
@@ -502,8 +498,8 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             }
             try
             {
-                using Access dao = Access.NewAccess("DeleteEntityFromInfoFlo");
-                ProjectLong projectLong = ProjectOps.Read(dao, headerDest.Id);
+                using Access access = Access.NewAccess("DeleteEntityFromInfoFlo");
+                ProjectLong projectLong = ProjectOps.Read(access, headerDest.Id);
                 // The tolerance of 0.01 avoids a float equality test, so a project already at 100
                 // is not updated again.
                 if (projectLong.Project != null && Math.Abs(projectLong.Project.PercentComplete - 100f) > 0.01)
@@ -522,10 +518,10 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         {
             try
             {
-                using Access dao = Access.NewAccess("LoadEntityFromInfoFlo");
+                using Access access = Access.NewAccess("LoadEntityFromInfoFlo");
                 return new ProjectSyncItem
                 {
-                    ProjectLong = ProjectOps.Read(dao, headerInfoFlo.Id),
+                    ProjectLong = ProjectOps.Read(access, headerInfoFlo.Id),
                     Id = headerInfoFlo.Id
                 };
             }
