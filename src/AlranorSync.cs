@@ -399,10 +399,10 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                     var syncProjectDao = context.GetObject<IAlranorProjectDao>();
                     // This is the main application context, separate from the Alranor context
                     // above. Project services are resolved from it.
-                    var ctx2 = Spring.Context.Support.ContextRegistry.GetContext();
-                    var entityRelationService = ctx2.GetObject<Client.IEntityRelationService>();
-                    var projectTypeService = ctx2.GetObject<Module.IProjectTypeService>("ProjectTypeService");
-                    var projectService = ctx2.GetObject<Client.IProjectService>();
+                    var mainContext = Spring.Context.Support.ContextRegistry.GetContext();
+                    var entityRelationService = mainContext.GetObject<Client.IEntityRelationService>();
+                    var projectTypeService = mainContext.GetObject<Module.IProjectTypeService>("ProjectTypeService");
+                    var projectService = mainContext.GetObject<Client.IProjectService>();
                     var projectSync = new ProjectSync(syncProjectDao, setting.MainCategoryId, setting.SecondaryCategoryId, entityRelationService, projectService, projectTypeService);
 
                     // Projects flow one way from Alranor as well, but unlike contacts, deletions in

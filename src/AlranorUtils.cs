@@ -27,7 +27,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
     {
         #region Private Constants
 
-        private static readonly ILogger L = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
+        private static readonly ILogger Logger = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
         #endregion
 
@@ -56,7 +56,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
             }
             catch (Exception ex)
             {
-                L.LogError(ex, "Error reading connection string");
+                Logger.LogError(ex, "Error reading connection string");
             }
             return null;
         }
@@ -212,7 +212,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
 
                 ProcessMessage.SendMessage(ConfigurationManager.AppSettings["ItemChangesTopic"], queueName, msg);
 
-                L.LogDebug("[{ID}]: SendUpdateContactMessage {COUNT}", contactLong.Contact.Id, contactLong.SharedToUsers.Count);
+                Logger.LogDebug("[{ID}]: SendUpdateContactMessage {COUNT}", contactLong.Contact.Id, contactLong.SharedToUsers.Count);
             }
         }
 
@@ -265,7 +265,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
 
             // The template has three placeholders but four values are passed, so LeftType and
             // LeftId fill the Type and Id slots.
-            L.LogDebug("// Send remove Category Relation to Right Type: [{TYPE}], Right Id:[{ID}] to user id -> [{USERID}] // ", entityRelation.LeftType, entityRelation.LeftId, entityRelation.RightType, entityRelation.RightId);
+            Logger.LogDebug("// Send remove Category Relation to Right Type: [{TYPE}], Right Id:[{ID}] to user id -> [{USERID}] // ", entityRelation.LeftType, entityRelation.LeftId, entityRelation.RightType, entityRelation.RightId);
         }
 
         #endregion

@@ -197,7 +197,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         protected override void UpdateInfoFloHeader(AlranorContactHeaderLong headerDest, AlranorContactHeader headerSrc, DateTime lastModified)
         {
             headerDest.LastModified = lastModified;
-            // This must run before line 178, because LastSyncExternal is copied from the value
+            // This must run before the LastSyncExternal line, because it copies the value
             // just assigned here.
             headerSrc.LastSync = headerSrc.LastModified;
             headerDest.LastSync = lastModified;
@@ -308,7 +308,7 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
         {
             try
             {
-                var vnOutput = new ContactSyncItem();
+                var contactSyncItem = new ContactSyncItem();
                 var alranorContact = entitySrc.Item;
                 // Only a non-blank ClientAdd1 is treated as a company name. An empty or whitespace
                 // value creates no company and no company relation.
@@ -369,13 +369,13 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                     );
                 }
 
-                vnOutput.ContactLong = contLong;
+                contactSyncItem.ContactLong = contLong;
                 // Null is returned when the insert left no contact id. The base class then gets no
                 // item to pair a header with.
-                return vnOutput.ContactLong == null
-                    || vnOutput.ContactLong.Contact == null
-                    || vnOutput.ContactLong.Contact.Id == Guid.Empty
-                    ? null : vnOutput;
+                return contactSyncItem.ContactLong == null
+                    || contactSyncItem.ContactLong.Contact == null
+                    || contactSyncItem.ContactLong.Contact.Id == Guid.Empty
+                    ? null : contactSyncItem;
             }
             catch (Exception e)
             {
@@ -479,20 +479,20 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                         }
 
                         // When any linked company already has the name (compared
-                        // invariant-culture), no new company is made. After a rename at line 418
+                        // invariant-culture), no new company is made. After the rename above
                         // the single company always matches, so only multi-company contacts can
                         // reach the insert with a new name.
-                        var removeCompanyName = false;
+                        var companyNameExists = false;
                         foreach (var id in infoFloCompanyIds)
                         {
                             var owner = CompanyOwnerOps.CompanyFromCompanyId(access, id);
                             if (StringUtils.EqualsInvariant(alranorCompanyName, owner.CompanyName))
                             {
-                                removeCompanyName = true;
+                                companyNameExists = true;
                                 break;
                             }
                         }
-                        if(!removeCompanyName)
+                        if(!companyNameExists)
                         {
                             var comLong = new CompanyLong
                             {
@@ -522,11 +522,11 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                     // This is true when the contact is already in either the main or the secondary
                     // category. An existing member is not re-filed, and setToCategory is cleared
                     // so that no duplicate relation message is sent.
-                    var categoryIds = EntityRelationOps
+                    var isInCategory = EntityRelationOps
                         .LoadAllEntities(access, EntityType.Contact, contactId, EntityRelationType.Related)
                         .ToList()
                         .Exists(e => e.EntityType == EntityType.Category && (e.Id == MainCategoryId || e.Id == SecondaryCategoryId));
-                        if (!categoryIds)
+                    if (!isInCategory)
                     {
                         contLong.BusinessEntities = new List<Entity> { new Entity { EntityType = EntityType.Category, Id = MainCategoryId } };
                         updatedContact = AlranorUtils.SetCategory(access, MainCategoryId, updatedContact);
@@ -541,12 +541,12 @@ namespace PELDEBEX.ServerCluster.Sync.Alranor
                 // those read the updated fields.
                 ContactOps.Update(access, updatedContact);
 
-                var infoflocontactOwner = ContactOwnerOps.ContactFromContactId(access, contLong.Contact.Id);
+                var infoFloContactOwner = ContactOwnerOps.ContactFromContactId(access, contLong.Contact.Id);
                 // Only contacts with a ContactSystemId have linked copies. They are found through
                 // Helped relations from that system id, and this contact is skipped.
-                if(infoflocontactOwner.ContactSystemId != Guid.Empty)
+                if(infoFloContactOwner.ContactSystemId != Guid.Empty)
                 {
-                    var relatedContactIds = EntityRelationOps.LoadAllIds(access, EntityType.Contact, infoflocontactOwner.ContactSystemId, EntityType.Contact, EntityRelationType.Helped);
+                    var relatedContactIds = EntityRelationOps.LoadAllIds(access, EntityType.Contact, infoFloContactOwner.ContactSystemId, EntityType.Contact, EntityRelationType.Helped);
                     foreach(var relatedId in relatedContactIds)
                     {
                         if(relatedId == contLong.Contact.Id) continue;
